@@ -26,7 +26,7 @@ namespace RevitHelperApplication
       bool good = true;
       OneClickManaged oneClickMng = new OneClickManaged();
       // Revit assemblies are expected in the Rx folder beside this executable's parent directory.
-      string revitAssemblyDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "..\\Rx"));
+      string revitAssemblyDir = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "../Rx"));
  
       Resolver r = null;
       try
