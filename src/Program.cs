@@ -362,6 +362,7 @@ namespace RevitHelperApplication
               RevitDocument.Close(false);      // this closes the document.
               RevitDocument.Dispose();         // this releases the ref for the program so Revit will clean up the document.
               DocumentOpen = false;
+              CurrentRequester = -1;           // no requester's file is loaded until the next open succeeds.
 
             }
 
