@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
       IntegerValue = id;
     }
 
-    public int IntegerValue { get; }
+    internal int IntegerValue { get; }
   }
 
   public class Element
