@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
 {
   public class ElementId
   {
-    public ElementId(int id)
+    internal ElementId(int id)
     {
       IntegerValue = id;
     }
