@@ -391,6 +391,7 @@ namespace RevitHelperApplication
               }
               catch
               {
+                CurrentRequester = -1;       // the views are not collected, so the next request reopens.
                 OneClickMng.ReportError(OneClickManaged.Message.ERROR_FILE_VIEW_PROCESSING, requesterID);
               }
             }
