@@ -490,12 +490,26 @@ namespace RevitHelperApplication
               }
 
               // The export target is split into folder and file name, as Export takes them
-              // separately.
-              RevitDocument.Export(
-                System.IO.Path.GetDirectoryName(exportTo),
-                System.IO.Path.GetFileName(exportTo),
-                exportView,
-                FBXExportOptions);
+              // separately. A failed or cancelled export is reported as an error, not as a
+              // processed view.
+              bool exported = false;
+              try
+              {
+                exported = RevitDocument.Export(
+                  System.IO.Path.GetDirectoryName(exportTo),
+                  System.IO.Path.GetFileName(exportTo),
+                  exportView,
+                  FBXExportOptions);
+              }
+              catch
+              {
+                exported = false;
+              }
+              if (false == exported)
+              {
+                OneClickMng.ReportError(OneClickManaged.Message.ERROR_FILE_VIEW_PROCESSING, requesterID);
+                return;
+              }
               
               // Notify the OneClick manager that we finished processing the view.
               OneClickMng.ProcessView(requesterID);

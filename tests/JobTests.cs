@@ -130,6 +130,18 @@ namespace RevitHelperTests
       }
     }
 
+    [Theory]
+    [InlineData("nofolder", "")]
+    [InlineData("", "\nQUIT")]
+    public async Task FailedOrCancelledExportIsReportedAsAnError(string folder, string after)
+    {
+      string target = Path.Combine(Folder, folder, "house.fbx");
+      List<string> lines = await Run(Program, "AVAILABLE|1|house.model", $"EXPORT|1|house.model|{target}|South|5{after}");
+
+      Assert.Equal("ReportError|ERROR_FILE_VIEW_PROCESSING|1", lines.Last());
+      Assert.DoesNotContain("ProcessView|1", lines);
+    }
+
     [Fact]
     public async Task QueuedQuitCancelsTheOpenAndExits()
     {
