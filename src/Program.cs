@@ -492,7 +492,7 @@ namespace RevitHelperApplication
               // The export target is split into folder and file name, as Export takes them
               // separately. A failed or cancelled export is reported as an error, not as a
               // processed view.
-              bool exported = false;
+              bool exported;
               try
               {
                 exported = RevitDocument.Export(
