@@ -6,7 +6,6 @@ using Autodesk.Revit.DB.Events;
 using OneClickRevit;
 using RevitAssemblyResolver;
 using System.Reflection;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace RevitHelperApplication
@@ -134,7 +133,7 @@ namespace RevitHelperApplication
     private static void Start(OneClickManaged oneClickMng)
     {
       bool good = true;
-      Autodesk.Revit.Product product = null;
+      Product product = null;
       RevitDocumentCache revitDoc = null;
 
       try
@@ -369,7 +368,7 @@ namespace RevitHelperApplication
             try
             {
 
-              Autodesk.Revit.DB.OpenOptions options = new Autodesk.Revit.DB.OpenOptions();
+              OpenOptions options = new OpenOptions();
               // Detaching keeps workshared central files from being locked or changed by this
               // helper.
               options.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
@@ -402,7 +401,7 @@ namespace RevitHelperApplication
           }
           // This is only used to indentify when the RevitXXX hasn't been handled.
           // This shouldn't happen, but is kept around for debugging purposes.
-          catch (System.Collections.Generic.KeyNotFoundException)
+          catch (KeyNotFoundException)
           {
             OneClickMng.ReportError(OneClickManaged.Message.ERROR_REQUESTER_NOT_FOUND, requesterID);
           }
