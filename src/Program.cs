@@ -227,7 +227,6 @@ namespace RevitHelperApplication
       public void SendMissingReferences(int requesterID)
       {
         List<string> missingFiles = new List<string>();
-        missingFiles.Clear();
 
         ICollection<ElementId> collect = ExternalFileUtils.GetAllExternalFileReferences(RevitDocument);
 

@@ -42,12 +42,10 @@ namespace RevitHelperApplication
     /// </returns>
     public FailureProcessingResult ProcessFailures(FailuresAccessor failuresAccessor)
     {
-      IList<FailureMessageAccessor> failureMessages = new List<FailureMessageAccessor>();
-
-      failureMessages = failuresAccessor.GetFailureMessages();
+      IList<FailureMessageAccessor> failureMessages = failuresAccessor.GetFailureMessages();
       bool isError = false;
 
-      IList<FailureResolutionType> failureResolutionTypes = new List<FailureResolutionType>();
+      IList<FailureResolutionType> failureResolutionTypes;
 
       string[] exceptionMessages = new string[failureMessages.Count];
       int i = 0;
