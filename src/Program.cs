@@ -372,8 +372,8 @@ namespace RevitHelperApplication
               // helper.
               options.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
 
-              FilePath reportPath = new FilePath(fileName);
-              RevitDocument = RevitApp.OpenDocumentFile(reportPath, options);
+              FilePath modelPath = new FilePath(fileName);
+              RevitDocument = RevitApp.OpenDocumentFile(modelPath, options);
               OneClickMng.ReportProgress(OneClickManaged.Message.STATUS_OPEN_FILE, requesterID, 10000);
 
               // We do this second try an catch statement so that we can distinguish the failure it causes.
